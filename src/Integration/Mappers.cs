@@ -7,7 +7,7 @@ namespace TwitchChat.Integration;
 
 internal static class Mappers
 {
-    public static TwitchChatMessage ToTwitchChatMessage(TwitchMessage e)
+    public static TwitchChatMessage ToTwitchChatMessage(this TwitchMessage e)
         => new(e.Tags, e.Message ?? string.Empty, e.User.Username, e.Channel);
 
     public static TwitchChatMessage ToTwitchChatMessage(TwitchCheerEvent e)

@@ -114,7 +114,7 @@ public abstract class BaseGraphicProvider<T> where T : IBaseSprite
     private IEnumerator Download(T sprite, Action<Texture2D> callback)
     {
         var result = new DownloadResult<byte[]>();
-        yield return NetworkUtils.DownloadBytes(sprite.GetSourceUrl(), result);
+        yield return NetworkUtils.DownloadGraphic(sprite.GetSourceUrl(), result);
         if (result.IsSuccess)
         {
             // This must finish before the texture is read, because animated images only set it

@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using Newtonsoft.Json;
 using TwitchChat.Integration;
-using TwitchChat.Rendering.Graphics.SevenTV;
 using UnityEngine;
 using static UniGif;
 

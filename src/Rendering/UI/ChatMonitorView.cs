@@ -407,7 +407,7 @@ public sealed class ChatMonitorView : MonoBehaviour
     private void Add(TwitchChatMessage message)
     {
         MessageUI bubble = new(messagesRect.gameObject, message);
-        bubble.SetFixedStyle(FontSize, scale: 1f);
+        bubble.SetFixedStyle(FontSize, opacity: 1f);
         messages.Add(bubble);
         layoutDirty = true;
         // The bubble's height is only right once its assets are loaded, so the callback asks for
@@ -454,12 +454,12 @@ public sealed class ChatMonitorView : MonoBehaviour
     private void UpdateLabels()
     {
         var state = API.ConnectionState;
-        bool connected = state == ConnectionState.CONNECTED;
+        bool connected = state == ConnectionState.Connected;
         string channel = API.Channel;
 
         string header = connected
             ? $"<color=#ff4d4d>●</color> twitch.tv/{ChatText.Literal(channel)}"
-            : state == ConnectionState.CONNECTING
+            : state == ConnectionState.Connecting
                 ? $"<color={GreyDot}>●</color> Connecting..."
                 : $"<color={GreyDot}>●</color> Not connected  <size=75%><color=#d8d0e8>[{ConfigManager.SettingsMenuKey}] to connect</color></size>";
         SetText(headerLabel, header);

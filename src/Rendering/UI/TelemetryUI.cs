@@ -1,5 +1,4 @@
 using TwitchChat.Integration;
-using TwitchChat.Rendering.Replies;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,0 +1,231 @@
+// Stand-in for Unity's Object (UnityEngine): the registry of live objects, destroyed-is-null equality,
+// deferred Destroy, Instantiate, DontDestroyOnLoad and the object finders.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+
+namespace UnityEngine;
+
+public enum HideFlags
+{
+    None = 0,
+    HideInHierarchy = 1,
+    HideInInspector = 2,
+    DontSaveInEditor = 4,
+    NotEditable = 8,
+    DontSaveInBuild = 16,
+    DontUnloadUnusedAsset = 32,
+    DontSave = 52,
+    HideAndDontSave = 61
+}
+
+public enum FindObjectsSortMode
+{
+    None,
+    InstanceID
+}
+
+public class Object
+{
+    internal static readonly List<Object> Live = new();
+    internal bool destroyed;
+    private string objectName = "";
+
+    public Object()
+    {
+        Live.Add(this);
+    }
+
+    public string name
+    {
+        get => this is Component c && c.gameObject is not null ? c.gameObject.name : objectName;
+        set
+        {
+            if (this is Component c && c.gameObject is not null) c.gameObject.name = value;
+            else objectName = value ?? "";
+        }
+    }
+
+    public HideFlags hideFlags { get; set; }
+
+    private static bool Alive(Object o) => o is not null && !o.destroyed;
+
+    public static bool operator ==(Object a, Object b)
+    {
+        if (a is null) return !Alive(b);
+        if (b is null) return !Alive(a);
+        return ReferenceEquals(a, b);
+    }
+
+    public static bool operator !=(Object a, Object b) => !(a == b);
+
+    public static implicit operator bool(Object o) => Alive(o);
+
+    public override bool Equals(object other) => other is Object o ? this == o : other is null && !Alive(this);
+
+    public override int GetHashCode() => RuntimeHelpers.GetHashCode(this);
+
+    public override string ToString() => $"{name} ({GetType().FullName})";
+
+    public static void Destroy(Object obj)
+    {
+        if (!Alive(obj)) return;
+        if (obj is Transform)
+        {
+            Debug.LogError("Destroying the transform component is not permitted; destroy the GameObject instead.");
+            return;
+        }
+        if (!EngineHost.PendingDestroy.Contains(obj)) EngineHost.PendingDestroy.Add(obj);
+    }
+
+    // Destroys now: OnDisable/OnDestroy as Unity runs them, children first out of the hierarchy.
+    internal static void DestroyNow(Object obj, bool messages = true)
+    {
+        if (!Alive(obj)) return;
+        switch (obj)
+        {
+            case GameObject go:
+                var all = go.transform.Subtree().Select(t => t.gameObject).ToList();
+                if (messages && go.activeInHierarchy) go.Propagate(false, true);
+                go.transform.Detach();
+                foreach (var g in all)
+                {
+                    foreach (var c in g.components.ToList())
+                    {
+                        if (messages && c is MonoBehaviour mb && mb.awoken) mb.Send("OnDestroy");
+                        MonoBehaviour.StopAll(c);
+                        c.Unregister();
+                    }
+                    g.components.Clear();
+                    g.Unregister();
+                }
+                break;
+            case Component comp:
+                if (messages && comp is MonoBehaviour m)
+                {
+                    m.CallDisable();
+                    if (m.awoken) m.Send("OnDestroy");
+                }
+                MonoBehaviour.StopAll(comp);
+                comp.gameObject?.components.Remove(comp);
+                comp.Unregister();
+                break;
+            default:
+                obj.Unregister();
+                break;
+        }
+    }
+
+    internal void Unregister()
+    {
+        destroyed = true;
+        Live.Remove(this);
+    }
+
+    public static void DontDestroyOnLoad(Object target)
+    {
+        var go = target as GameObject ?? (target as Component)?.gameObject;
+        if (go is null) return;
+        var root = go.transform;
+        while (root.parent is not null) root = root.parent;
+        root.gameObject.dontDestroy = true;
+    }
+
+    public static T Instantiate<T>(T original) where T : Object
+    {
+        if (original is null) throw new ArgumentException("The Object you want to instantiate is null.");
+        if (original is GameObject go) return (T)(Object)CloneTree(go);
+        if (original is Component c) return (T)(Object)CloneTree(c.gameObject).components[c.gameObject.components.IndexOf(c)];
+        var map = new Dictionary<object, object>();
+        var copy = (Object)original.MemberwiseClone();
+        Live.Add(copy);
+        map[original] = copy;
+        Remap(copy, map);
+        copy.name = original.name + "(Clone)";
+        return (T)copy;
+    }
+
+    // Clones a GameObject with its children and components; references inside the copied tree point at the copies.
+    private static GameObject CloneTree(GameObject source)
+    {
+        var map = new Dictionary<object, object>();
+        var root = CloneGameObject(source, null, map);
+        foreach (var c in map.Values.OfType<Component>().ToList()) Remap(c, map);
+        root.name = source.name + "(Clone)";
+        foreach (var c in root.transform.Subtree().SelectMany(t => t.gameObject.components).ToList())
+        {
+            if (c is MonoBehaviour mb && mb.gameObject.activeInHierarchy) mb.Activate();
+        }
+        return root;
+    }
+
+    private static GameObject CloneGameObject(GameObject source, Transform parent, Dictionary<object, object> map)
+    {
+        var go = (GameObject)source.MemberwiseClone();
+        Live.Add(go);
+        map[source] = go;
+        go.components = new List<Component>();
+        go.dontDestroy = false;
+        foreach (var c in source.components)
+        {
+            var copy = (Component)c.MemberwiseClone();
+            Live.Add(copy);
+            map[c] = copy;
+            copy.gameObject = go;
+            if (copy is MonoBehaviour mb) mb.ResetLifeCycle();
+            go.components.Add(copy);
+        }
+        var t = go.ownTransform = (Transform)go.components[0];
+        t.parentT = parent;
+        t.children = new List<Transform>();
+        parent?.children.Add(t);
+        foreach (var child in source.transform.children) CloneGameObject(child.gameObject, t, map);
+        return go;
+    }
+
+    // Gives a copy its own lists, and points references to copied objects at their copies.
+    private static void Remap(object target, Dictionary<object, object> map)
+    {
+        for (var type = target.GetType(); type is not null && type != typeof(Object); type = type.BaseType)
+        {
+            foreach (var f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+            {
+                var value = f.GetValue(target);
+                if (value is null) continue;
+                if (map.TryGetValue(value, out var mapped)) f.SetValue(target, mapped);
+                else if (value is IList list && f.FieldType.IsGenericType && f.FieldType.GetGenericTypeDefinition() == typeof(List<>))
+                {
+                    var copy = (IList)Activator.CreateInstance(f.FieldType);
+                    foreach (var item in list) copy.Add(item is not null && map.TryGetValue(item, out var m) ? m : item);
+                    f.SetValue(target, copy);
+                }
+            }
+        }
+    }
+
+    public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
+    {
+        return Live.OfType<T>().Where(o => o switch
+        {
+            GameObject g => g.activeInHierarchy,
+            Component c => c.gameObject is not null && c.gameObject.activeInHierarchy,
+            _ => true
+        }).ToArray();
+    }
+}
+
+public static class Resources
+{
+    public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Live.OfType<T>().ToArray();
+}
+
+public class ScriptableObject : Object
+{
+    public static T CreateInstance<T>() where T : ScriptableObject
+    {
+        return (T)Activator.CreateInstance(typeof(T), true);
+    }
+}
