@@ -31,6 +31,8 @@ internal static class GameHost
         var director = Add<GameDirector>("Game Director");
         director.currentState = GameDirector.gameState.Main;
         var host = Player("Host", 1, true);
+        // The local player stands off the origin, so a spawn "where the player stood" shows in its printed position.
+        host.transform.position = new Vector3(4f, 0f, 7f);
         var bob = Player("Bob", 3, false);
         bob.deadSet = true;
         bob.playerDeathHead = Add<PlayerDeathHead>("Death Head", bob.transform);

@@ -257,7 +257,7 @@ internal static class Program
                 continue;
             }
             string shown = text.text.Replace("\r\n", "\\n").Replace("\n", "\\n");
-            shown = SpriteTag.Replace(shown, m => m.Value + (HasSprite(text.spriteAsset, m.Groups[2].Value, new HashSet<TMP_SpriteAsset>()) ? " (ok)" : " (missing)"));
+            shown = SpriteTag.Replace(shown, m => m.Value + Resolved(FindSprite(text.spriteAsset, m.Groups[2].Value, new HashSet<TMP_SpriteAsset>())));
             Console.WriteLine($"{Where(text)} {PathOf(text.transform)}: {shown}");
         }
         Console.WriteLine("[screen] end");
@@ -293,14 +293,25 @@ internal static class Program
         return camera != null && camera.targetTexture != null ? $"[rt {camera.targetTexture.name}]" : "[screen]";
     }
 
-    private static bool HasSprite(TMP_SpriteAsset asset, string name, HashSet<TMP_SpriteAsset> seen)
+    // The asset (itself or a fallback) that holds the sprite NAME, or null.
+    private static TMP_SpriteAsset FindSprite(TMP_SpriteAsset asset, string name, HashSet<TMP_SpriteAsset> seen)
     {
         if (asset == null || !seen.Add(asset))
         {
-            return false;
+            return null;
         }
-        return (asset.spriteCharacterTable?.Any(c => c != null && c.name == name) ?? false)
-               || (asset.fallbackSpriteAssets?.Any(f => HasSprite(f, name, seen)) ?? false);
+        return (asset.spriteCharacterTable?.Any(c => c != null && c.name == name) ?? false) ? asset
+            : asset.fallbackSpriteAssets?.Select(f => FindSprite(f, name, seen)).FirstOrDefault(f => f != null);
+    }
+
+    // A resolved sprite also shows its sheet's size and first pixel, so a user sees which image (or GIF frame) is drawn.
+    private static string Resolved(TMP_SpriteAsset asset)
+    {
+        if (asset == null)
+        {
+            return " (missing)";
+        }
+        return asset.spriteSheet is Texture2D t && t.GetPixels32() is { Length: > 0 } p ? $" (ok) [{t.width}x{t.height} #{p[0].r:X2}{p[0].g:X2}{p[0].b:X2}]" : " (ok)";
     }
 
     private static string PathOf(Transform transform)
@@ -333,7 +344,9 @@ internal static class Program
                 {
                     if (member.DeclaringType == typeof(Object) || member.DeclaringType == typeof(Component) || member.DeclaringType == typeof(MonoBehaviour)
                         || member is PropertyInfo { CanRead: false } || member is PropertyInfo p && p.GetIndexParameters().Length > 0
-                        || member.IsDefined(typeof(ObsoleteAttribute)))
+                        || member.IsDefined(typeof(ObsoleteAttribute))
+                        // Reading a renderer's `material` would give it its own copy, so showing must not.
+                        || component is Renderer && member.Name == "material")
                     {
                         continue;
                     }

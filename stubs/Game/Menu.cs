@@ -93,6 +93,7 @@ public class MenuManager : MonoBehaviour
     private static void Link(MenuButton button, MenuButton up, MenuButton down)
     {
         Navigation navigation = button.menuSelectableElement.navigation;
+        navigation.mode = Navigation.Mode.Explicit;
         navigation.selectOnUp = up != null ? up.menuSelectableElement : null;
         navigation.selectOnDown = down != null ? down.menuSelectableElement : null;
         button.menuSelectableElement.navigation = navigation;

@@ -75,13 +75,7 @@ public class Material : Object
 
     public void EnableKeyword(string keyword) => keywords.Add(keyword);
 
-    public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
-
     public void SetFloat(int nameID, float value) => values[Shader.PropertyName(nameID)] = value;
 
-    public float GetFloat(int nameID) => values.TryGetValue(Shader.PropertyName(nameID), out var value) && value is float f ? f : 0f;
-
     public void SetColor(int nameID, Color value) => values[Shader.PropertyName(nameID)] = value;
-
-    public Color GetColor(int nameID) => values.TryGetValue(Shader.PropertyName(nameID), out var value) && value is Color c ? c : default;
 }

@@ -74,4 +74,7 @@ public struct Navigation
     public Selectable selectOnLeft { get; set; }
 
     public Selectable selectOnRight { get; set; }
+
+    // For the example's `show`: the mode and the up/down neighbours by name.
+    public override string ToString() => $"{mode} (up {(selectOnUp != null ? selectOnUp.name : "none")}, down {(selectOnDown != null ? selectOnDown.name : "none")})";
 }
