@@ -15,12 +15,10 @@ public class BepInPlugin : Attribute
     {
         this.GUID = GUID;
         this.Name = Name;
-        this.Version = Version;
     }
 
     public string GUID { get; }
     public string Name { get; }
-    public string Version { get; }
 }
 
 [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]

@@ -9,19 +9,15 @@ public class DebugCommandHandler : MonoBehaviour
     public class ChatCommand
     {
         internal readonly string Name;
-        internal readonly string Description;
         internal readonly Action<bool, string[]> Execute;
         internal readonly Func<bool> IsEnabled;
-        internal readonly bool DebugOnly;
 
         public ChatCommand(string name, string description, Action<bool, string[]> execute,
             Func<string[], List<string>> suggest = null, Func<bool> isEnabled = null, bool debugOnly = false)
         {
             Name = name;
-            Description = description;
             Execute = execute;
             IsEnabled = isEnabled;
-            DebugOnly = debugOnly;
         }
     }
 

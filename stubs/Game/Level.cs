@@ -11,8 +11,7 @@ public class GameDirector : MonoBehaviour
     public enum gameState
     {
         Load,
-        Start,
-        Main
+        Main = 2
     }
 
     public static GameDirector instance;

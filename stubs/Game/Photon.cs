@@ -16,8 +16,7 @@ namespace ExitGames.Client.Photon
 
     public struct SendOptions
     {
-        public bool Reliability;
-        public static readonly SendOptions SendReliable = new() { Reliability = true };
+        public static readonly SendOptions SendReliable = new();
     }
 }
 
@@ -25,9 +24,7 @@ namespace Photon.Realtime
 {
     public enum ReceiverGroup
     {
-        Others,
-        All,
-        MasterClient
+        Others
     }
 
     public class RaiseEventOptions

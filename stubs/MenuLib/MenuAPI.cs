@@ -107,7 +107,7 @@ public static class MenuAPI
         pageObject.transform.localPosition = new Vector3(presetSide == REPOPopupPage.PresetSide.Left ? -300 + offset : 300 + offset, 0, 0);
         REPOPopupPage page = pageObject.AddComponent<REPOPopupPage>();
         page.menuPage = pageObject.AddComponent<MenuPage>();
-        page.headerTMP = AddText(pageObject.transform, "Header", headerText);
+        AddText(pageObject.transform, "Header", headerText);
         GameObject content = new("Scroll View Content", typeof(RectTransform));
         content.transform.SetParent(pageObject.transform, false);
         page.scrollContent = (RectTransform)content.transform;
@@ -117,7 +117,7 @@ public static class MenuAPI
     private static REPOSlider CreateSlider(string text, string description, Transform parent, Vector2 localPosition)
     {
         REPOSlider slider = Create<REPOSlider>("Slider", text, parent, localPosition, new Vector2(300, 50));
-        slider.descriptionTMP = AddText(slider.transform, "Description", description);
+        AddText(slider.transform, "Description", description);
         slider.valueTMP = AddText(slider.transform, "Value", "");
         return slider;
     }

@@ -73,7 +73,6 @@ public class REPOSlider : REPOElement
     public int precision;
     public Action<string> onOptionChanged;
     public Action<float> onValueChanged;
-    public TextMeshProUGUI descriptionTMP;
     public TextMeshProUGUI valueTMP;
 
     public string currentOption => stringOptions != null && stringOptions.Length > 0 ? stringOptions[(int)value] : null;
@@ -140,11 +139,9 @@ public class REPOPopupPage : MonoBehaviour
     public enum PresetSide
     {
         Left,
-        Right,
     }
 
     public MenuPage menuPage;
-    public TextMeshProUGUI headerTMP;
     public RectTransform scrollContent;
     // How far down the scroll view's column is filled.
     public float scrollHeight;

@@ -6,15 +6,12 @@ public class CanvasScaler : MonoBehaviour
     public enum ScaleMode
     {
         ConstantPixelSize,
-        ScaleWithScreenSize,
-        ConstantPhysicalSize
+        ScaleWithScreenSize
     }
 
     public enum ScreenMatchMode
     {
-        MatchWidthOrHeight,
-        Expand,
-        Shrink
+        MatchWidthOrHeight
     }
 
     public ScaleMode uiScaleMode { get; set; }

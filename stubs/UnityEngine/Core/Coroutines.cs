@@ -94,7 +94,7 @@ public sealed class WaitForEndOfFrame : YieldInstruction
 
 public class AsyncOperation : YieldInstruction
 {
-    public virtual bool isDone { get; protected internal set; }
+    public virtual bool isDone { get; }
 }
 
 public abstract class CustomYieldInstruction : IEnumerator

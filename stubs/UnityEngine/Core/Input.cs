@@ -21,10 +21,6 @@ public static class Screen
 
 public static class Debug
 {
-    public static void Log(object message) => Console.WriteLine($"[Info   : Unity] {message}");
-
-    public static void LogWarning(object message) => Console.WriteLine($"[Warning: Unity] {message}");
-
     public static void LogError(object message) => Console.WriteLine($"[Error  : Unity] {message}");
 }
 

@@ -23,14 +23,11 @@ public struct Vector2
 
     public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
-    public static Vector2 operator -(Vector2 a) => new(-a.x, -a.y);
-    public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
     public static Vector2 operator *(float d, Vector2 a) => new(a.x * d, a.y * d);
     public static Vector2 operator /(Vector2 a, float d) => new(a.x / d, a.y / d);
     public static bool operator ==(Vector2 a, Vector2 b) => a.x == b.x && a.y == b.y;
     public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
     public static implicit operator Vector2(Vector3 v) => new(v.x, v.y);
-    public static implicit operator Vector3(Vector2 v) => new(v.x, v.y, 0f);
 
     public override bool Equals(object other) => other is Vector2 v && this == v;
     public override int GetHashCode() => (x, y).GetHashCode();
@@ -59,9 +56,7 @@ public struct Vector3
 
     public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
     public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
-    public static Vector3 operator -(Vector3 a) => new(-a.x, -a.y, -a.z);
     public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
-    public static Vector3 operator *(float d, Vector3 a) => new(a.x * d, a.y * d, a.z * d);
     public static Vector3 operator /(Vector3 a, float d) => new(a.x / d, a.y / d, a.z / d);
     public static bool operator ==(Vector3 a, Vector3 b) => a.x == b.x && a.y == b.y && a.z == b.z;
     public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
@@ -73,20 +68,9 @@ public struct Vector3
 
 public struct Vector4
 {
-    public float x;
-    public float y;
-    public float z;
-    public float w;
-
     public Vector4(float x, float y, float z, float w)
     {
-        this.x = x;
-        this.y = y;
-        this.z = z;
-        this.w = w;
     }
-
-    public override string ToString() => $"({Num.F(x)}, {Num.F(y)}, {Num.F(z)}, {Num.F(w)})";
 }
 
 public struct Quaternion
@@ -184,11 +168,8 @@ public struct Bounds
 {
     public Bounds(Vector3 center, Vector3 size)
     {
-        this.center = center;
         this.size = size;
     }
-
-    public Vector3 center { get; set; }
 
     public Vector3 size { get; set; }
 }
@@ -223,8 +204,6 @@ public struct Color
         return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
     }
 
-    public static implicit operator Color(Color32 c) => new(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
-
     public override string ToString() => $"RGBA({Num.F(r)}, {Num.F(g)}, {Num.F(b)}, {Num.F(a)})";
 }
 
@@ -242,10 +221,6 @@ public struct Color32
         this.b = b;
         this.a = a;
     }
-
-    public static implicit operator Color32(Color c) => new(To8(c.r), To8(c.g), To8(c.b), To8(c.a));
-
-    private static byte To8(float v) => (byte)Math.Round(Mathf.Clamp01(v) * 255f);
 
     public override string ToString() => $"RGBA({r}, {g}, {b}, {a})";
 }

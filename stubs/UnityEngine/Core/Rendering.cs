@@ -12,9 +12,7 @@ public enum FilterMode
 public enum TextureWrapMode
 {
     Repeat,
-    Clamp,
-    Mirror,
-    MirrorOnce
+    Clamp
 }
 
 public enum RenderMode
@@ -27,18 +25,12 @@ public enum RenderMode
 public enum CameraClearFlags
 {
     Skybox = 1,
-    Color = 2,
-    SolidColor = 2,
-    Depth = 3,
-    Nothing = 4
+    SolidColor = 2
 }
 
 public enum RenderTextureFormat
 {
-    ARGB32,
-    Depth,
-    ARGBHalf,
-    Default = 7
+    ARGB32
 }
 
 public class Texture : Object

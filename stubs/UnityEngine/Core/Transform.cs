@@ -54,10 +54,6 @@ public class Transform : Component
 
     public Transform Find(string n) => children.FirstOrDefault(c => c.gameObject.name == n);
 
-    public int childCount => children.Count;
-
-    public Transform GetChild(int index) => children[index];
-
     public virtual Vector3 localPosition
     {
         get => localPos;

@@ -16,8 +16,7 @@ public class UnityWebRequest : IDisposable
         InProgress,
         Success,
         ConnectionError,
-        ProtocolError,
-        DataProcessingError
+        ProtocolError
     }
 
     private static readonly HttpClient Client = new() { Timeout = Timeout.InfiniteTimeSpan };

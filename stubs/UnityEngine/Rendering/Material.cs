@@ -46,20 +46,16 @@ public class Material : Object
 
     public Material(Shader shader)
     {
-        this.shader = shader;
         values = new Dictionary<string, object>();
         keywords = new HashSet<string>();
     }
 
     public Material(Material source)
     {
-        shader = source.shader;
         name = source.name;
         values = new Dictionary<string, object>(source.values);
         keywords = new HashSet<string>(source.keywords);
     }
-
-    public Shader shader { get; set; }
 
     public Texture mainTexture
     {
@@ -69,7 +65,7 @@ public class Material : Object
 
     public void SetTexture(string name, Texture value) => values[name] = value;
 
-    public Texture GetTexture(string name) => values.TryGetValue(name, out var value) ? value as Texture : null;
+    private Texture GetTexture(string name) => values.TryGetValue(name, out var value) ? value as Texture : null;
 
     public bool HasProperty(string name) => name == "_MainTex" || values.ContainsKey(name);
 

@@ -7,15 +7,12 @@ namespace UnityEngine;
 
 public enum TextureFormat
 {
-    RGB24 = 3,
-    RGBA32 = 4,
-    ARGB32 = 5
+    RGBA32 = 4
 }
 
 public enum SpriteMeshType
 {
-    FullRect,
-    Tight
+    FullRect
 }
 
 public class Texture2D : Texture
@@ -98,13 +95,9 @@ public class Sprite : Object
     {
     }
 
-    public Texture2D texture { get; private set; }
-
-    public Rect rect { get; private set; }
-
     public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType,
         Vector4 border)
     {
-        return new Sprite { texture = texture, rect = rect, name = texture != null ? texture.name : "" };
+        return new Sprite { name = texture != null ? texture.name : "" };
     }
 }

@@ -47,12 +47,9 @@ public class TMP_FontAsset : TMP_Asset
 
 public class TMP_Character
 {
-    internal TMP_Character(uint unicode)
+    internal TMP_Character()
     {
-        this.unicode = unicode;
     }
-
-    public uint unicode { get; }
 }
 
 public static class TMP_FontAssetUtilities
@@ -69,7 +66,7 @@ public static class TMP_FontAssetUtilities
         if (asset == null || !seen.Add(asset))
             return null;
         if (asset.HasCharacter(unicode))
-            return new TMP_Character(unicode);
+            return new TMP_Character();
         if (!includeFallbacks || asset.fallbackFontAssetTable == null)
             return null;
         foreach (var fallback in asset.fallbackFontAssetTable)
@@ -124,13 +121,7 @@ public class TMP_SpriteCharacter
 {
     public TMP_SpriteCharacter(uint unicode, TMP_SpriteGlyph glyph)
     {
-        this.unicode = unicode;
-        this.glyph = glyph;
     }
-
-    public uint unicode { get; set; }
-
-    public TMP_SpriteGlyph glyph { get; set; }
 
     public string name { get; set; }
 }

@@ -11,14 +11,8 @@ namespace TMPro;
 public enum TextAlignmentOptions
 {
     TopLeft,
-    Top,
-    TopRight,
-    Left,
     Center,
-    Right,
     BottomLeft,
-    Bottom,
-    BottomRight,
     MidlineLeft
 }
 
@@ -26,31 +20,25 @@ public enum TextWrappingModes
 {
     NoWrap,
     Normal,
-    PreserveWhitespace,
-    PreserveWhitespaceNoWrap
+    PreserveWhitespace
 }
 
 public enum TextOverflowModes
 {
     Overflow,
-    Ellipsis,
-    Masking,
-    Truncate
+    Ellipsis
 }
 
 [Flags]
 public enum FontStyles
 {
     Normal = 0,
-    Bold = 1,
-    Italic = 2,
-    Underline = 4
+    Bold = 1
 }
 
 public enum FontWeight
 {
-    Regular = 400,
-    Bold = 700
+    Regular = 400
 }
 
 public abstract class TMP_Text : MaskableGraphic

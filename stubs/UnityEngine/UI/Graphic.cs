@@ -21,9 +21,7 @@ public class Image : MaskableGraphic
     public enum Type
     {
         Simple,
-        Sliced,
-        Tiled,
-        Filled
+        Sliced
     }
 
     public Sprite sprite { get; set; }

@@ -59,9 +59,7 @@ public struct Navigation
     public enum Mode
     {
         None,
-        Horizontal,
-        Vertical,
-        Automatic,
+        Automatic = 3,
         Explicit
     }
 
@@ -70,10 +68,6 @@ public struct Navigation
     public Selectable selectOnUp { get; set; }
 
     public Selectable selectOnDown { get; set; }
-
-    public Selectable selectOnLeft { get; set; }
-
-    public Selectable selectOnRight { get; set; }
 
     // For the example's `show`: the mode and the up/down neighbours by name.
     public override string ToString() => $"{mode} (up {(selectOnUp != null ? selectOnUp.name : "none")}, down {(selectOnDown != null ? selectOnDown.name : "none")})";
