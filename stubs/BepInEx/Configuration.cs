@@ -38,7 +38,6 @@ public class ConfigFile : IEnumerable<KeyValuePair<ConfigDefinition, ConfigEntry
     }
 
     public bool SaveOnConfigSet { get; set; } = true;
-    public event EventHandler SettingChanged;
 
     public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         => Bind(new ConfigDefinition(section, key), defaultValue, configDescription);
@@ -87,12 +86,6 @@ public class ConfigFile : IEnumerable<KeyValuePair<ConfigDefinition, ConfigEntry
         File.WriteAllText(path, sb.ToString());
     }
 
-    internal void OnSettingChanged(ConfigEntryBase entry)
-    {
-        if (SaveOnConfigSet) Save();
-        SettingChanged?.Invoke(entry, EventArgs.Empty);
-    }
-
     public IEnumerator<KeyValuePair<ConfigDefinition, ConfigEntryBase>> GetEnumerator() => entries.ToList().GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }
@@ -137,7 +130,7 @@ public sealed class ConfigEntry<T> : ConfigEntryBase
             if (EqualityComparer<T>.Default.Equals(this.value, clamped)) return;
             this.value = clamped;
             SettingChanged?.Invoke(this, EventArgs.Empty);
-            Owner.OnSettingChanged(this);
+            if (Owner.SaveOnConfigSet) Owner.Save();
         }
     }
 

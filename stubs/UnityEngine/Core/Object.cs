@@ -129,57 +129,15 @@ public class Object
     public static T Instantiate<T>(T original) where T : Object
     {
         if (original is null) throw new ArgumentException("The Object you want to instantiate is null.");
-        if (original is GameObject go) return (T)(Object)CloneTree(go);
-        if (original is Component c) return (T)(Object)CloneTree(c.gameObject).components[c.gameObject.components.IndexOf(c)];
-        var map = new Dictionary<object, object>();
         var copy = (Object)original.MemberwiseClone();
         Live.Add(copy);
-        map[original] = copy;
-        Remap(copy, map);
+        Remap(copy, original);
         copy.name = original.name + "(Clone)";
         return (T)copy;
     }
 
-    // Clones a GameObject with its children and components; references inside the copied tree point at the copies.
-    private static GameObject CloneTree(GameObject source)
-    {
-        var map = new Dictionary<object, object>();
-        var root = CloneGameObject(source, null, map);
-        foreach (var c in map.Values.OfType<Component>().ToList()) Remap(c, map);
-        root.name = source.name + "(Clone)";
-        foreach (var c in root.transform.Subtree().SelectMany(t => t.gameObject.components).ToList())
-        {
-            if (c is MonoBehaviour mb && mb.gameObject.activeInHierarchy) mb.Activate();
-        }
-        return root;
-    }
-
-    private static GameObject CloneGameObject(GameObject source, Transform parent, Dictionary<object, object> map)
-    {
-        var go = (GameObject)source.MemberwiseClone();
-        Live.Add(go);
-        map[source] = go;
-        go.components = new List<Component>();
-        go.dontDestroy = false;
-        foreach (var c in source.components)
-        {
-            var copy = (Component)c.MemberwiseClone();
-            Live.Add(copy);
-            map[c] = copy;
-            copy.gameObject = go;
-            if (copy is MonoBehaviour mb) mb.ResetLifeCycle();
-            go.components.Add(copy);
-        }
-        var t = go.ownTransform = (Transform)go.components[0];
-        t.parentT = parent;
-        t.children = new List<Transform>();
-        parent?.children.Add(t);
-        foreach (var child in source.transform.children) CloneGameObject(child.gameObject, t, map);
-        return go;
-    }
-
-    // Gives a copy its own lists, and points references to copied objects at their copies.
-    private static void Remap(object target, Dictionary<object, object> map)
+    // Gives a copy its own lists, and points references to the original at the copy.
+    private static void Remap(Object target, Object original)
     {
         for (var type = target.GetType(); type is not null && type != typeof(Object); type = type.BaseType)
         {
@@ -187,11 +145,11 @@ public class Object
             {
                 var value = f.GetValue(target);
                 if (value is null) continue;
-                if (map.TryGetValue(value, out var mapped)) f.SetValue(target, mapped);
+                if (ReferenceEquals(value, original)) f.SetValue(target, target);
                 else if (value is IList list && f.FieldType.IsGenericType && f.FieldType.GetGenericTypeDefinition() == typeof(List<>))
                 {
                     var copy = (IList)Activator.CreateInstance(f.FieldType);
-                    foreach (var item in list) copy.Add(item is not null && map.TryGetValue(item, out var m) ? m : item);
+                    foreach (var item in list) copy.Add(ReferenceEquals(item, original) ? target : item);
                     f.SetValue(target, copy);
                 }
             }
