@@ -7,8 +7,7 @@ public class ChatTests
     [Fact]
     public void ConfiguredChannelShowsMessageCheerAndSubInTheWindow()
     {
-        string dir = ExampleRun.NewConfigDir();
-        ExampleRun.WriteConfig(dir, "TwitchChatAPI.cfg", "[Twitch Chat]\nEnabled = true\nChannel = somechannel\n");
+        string dir = ExampleRun.NewConnectedConfigDir();
 
         string output = ExampleRun.Run(dir, "wait 1",
             "irc @badges=subscriber/12;color=#1E90FF;display-name=Ann;emotes=25:6-10 :ann!ann@ann.tmi.twitch.tv PRIVMSG #somechannel :hello Kappa",

@@ -20,15 +20,12 @@ namespace TwitchChat.Tests;
 
 public class CommandTests
 {
-    private const string ApiConfig = "[Twitch Chat]\nEnabled = true\nChannel = somechannel\n";
-
     private static string Chat(string text, string name = "Ann", string tags = "") =>
         $"irc @display-name={name}{tags} :v!v@v.tmi.twitch.tv PRIVMSG #somechannel :{text}";
 
     private static string RunExample(string chatConfig, params string[] commands)
     {
-        string dir = ExampleRun.NewConfigDir();
-        ExampleRun.WriteConfig(dir, "TwitchChatAPI.cfg", ApiConfig);
+        string dir = ExampleRun.NewConnectedConfigDir();
         ExampleRun.WriteConfig(dir, "TwitchChat.cfg", chatConfig);
         return ExampleRun.Run(dir, ["wait 0.5", .. commands]);
     }

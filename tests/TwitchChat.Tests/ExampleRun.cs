@@ -18,6 +18,14 @@ internal static class ExampleRun
         return dir;
     }
 
+    /// <summary>A new config folder whose TwitchChatAPI.cfg connects to #somechannel on the example's chat server.</summary>
+    public static string NewConnectedConfigDir()
+    {
+        string dir = NewConfigDir();
+        WriteConfig(dir, "TwitchChatAPI.cfg", "[Twitch Chat]\nEnabled = true\nChannel = somechannel\n");
+        return dir;
+    }
+
     public static string Run(string configDir, params string[] commands) => Run(configDir, null, commands);
 
     public static string Run(string configDir, IDictionary<string, string> environment, params string[] commands)

@@ -41,8 +41,7 @@ public class ImageTests
         web.Files["static-cdn.jtvnw.net/emoticons/v2/25/default/dark/1.0"] = Png(20, 0, 255, 0);
         web.Add(OpenMoji + "data/openmoji.json", """[{"emoji":"😀","hexcode":"1F600","annotation":"grinning face"}]""");
         web.Files[OpenMoji + "color/72x72/1F600.png"] = Png(20, 0, 255, 0);
-        string dir = ExampleRun.NewConfigDir();
-        ExampleRun.WriteConfig(dir, "TwitchChatAPI.cfg", "[Twitch Chat]\nEnabled = true\nChannel = somechannel\n");
+        string dir = ExampleRun.NewConnectedConfigDir();
 
         string output = ExampleRun.Run(dir, new Dictionary<string, string> { ["WEB_MIRROR"] = web.Url }, "wait 1.5",
             "irc @badges=subscriber/12,admin/1;display-name=Ann;emotes=25:10-14 :ann!ann@ann.tmi.twitch.tv PRIVMSG #somechannel :Pog Dance Kappa Broken hi😀",

@@ -16,8 +16,7 @@ public class MonitorTests
     [Fact]
     public void KeySwitchesTheToolScreenToMirroredChatAndBack()
     {
-        string dir = ExampleRun.NewConfigDir();
-        ExampleRun.WriteConfig(dir, "TwitchChatAPI.cfg", "[Twitch Chat]\nEnabled = true\nChannel = somechannel\n");
+        string dir = ExampleRun.NewConnectedConfigDir();
 
         string output = ExampleRun.Run(dir, "scene Level", "wait 1", "map on",
             "press C", "frames 4", "show Twitch Chat Key Label", "frames 2", "show Twitch Chat Key Label",

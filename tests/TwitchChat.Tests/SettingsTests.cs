@@ -13,8 +13,6 @@ namespace TwitchChat.Tests;
 
 public class SettingsTests
 {
-    private const string ApiConfigText = "[Twitch Chat]\nEnabled = true\nChannel = somechannel\n";
-
     // The text printed between two `show MARKn` commands (each prints "[show] MARKn: not found").
     private static string Part(string output, int n) =>
         output.Split("[show] MARK")[n];
@@ -22,8 +20,7 @@ public class SettingsTests
     [Fact]
     public void SettingsButtonJoinsTheColumnAndThePageMovesTheWindow()
     {
-        string dir = ExampleRun.NewConfigDir();
-        ExampleRun.WriteConfig(dir, "TwitchChatAPI.cfg", ApiConfigText);
+        string dir = ExampleRun.NewConnectedConfigDir();
         ExampleRun.WriteConfig(dir, "TwitchChat.cfg", "[Chat Window]\nVisible = false\n");
 
         string output = ExampleRun.Run(dir, "wait 1", "settings", "frames 2",

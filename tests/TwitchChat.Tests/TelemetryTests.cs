@@ -15,9 +15,8 @@ public class TelemetryTests
     [Fact]
     public void PanelShowsStateAcrossScenesAndResetHidesIt()
     {
-        string dir = ExampleRun.NewConfigDir();
+        string dir = ExampleRun.NewConnectedConfigDir();
         ExampleRun.WriteConfig(dir, "TwitchChat.cfg", "[Logger]\nShow Telemetry UI = true\n");
-        ExampleRun.WriteConfig(dir, "TwitchChatAPI.cfg", "[Twitch Chat]\nEnabled = true\nChannel = somechannel\n");
 
         string output = ExampleRun.Run(dir, "wait 1", "irc :ann!ann@ann.tmi.twitch.tv PRIVMSG #somechannel :hello", "wait 1", "screen",
             "scene Level", "wait 0.6", "screen", "press F11", "wait 0.1", "ui click Reset to Default Settings", "wait 0.6", "screen");
