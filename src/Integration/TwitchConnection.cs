@@ -47,7 +47,8 @@ internal static class TwitchConnection {
 
     /// <summary>
     /// Moves the default channel. The old connection is closed before the config
-    /// changes; without the shared config the API connects to the new channel directly.
+    /// changes; without the shared config the API connects to the new channel directly when the
+    /// chat was on.
     /// </summary>
     public static void SwitchChannel(string channel) {
         // Read before Disconnect. Without the shared config, IsEnabled reflects the connection
@@ -67,7 +68,9 @@ internal static class TwitchConnection {
         try {
             SaveChannel(channel);
         } catch (Exception ex) when (ex is MissingMemberException or TypeLoadException) {
-            API.Connect(channel);
+            if (wasConnected) {
+                API.Connect(channel);
+            }
         }
     }
 

@@ -246,7 +246,7 @@ public class ImageTests
     }
 
     // A square PNG of one colour, written by hand.
-    private static byte[] Png(int size, byte r, byte g, byte b)
+    internal static byte[] Png(int size, byte r, byte g, byte b)
     {
         var pixels = new MemoryStream();
         using (var zlib = new ZLibStream(pixels, CompressionLevel.Fastest, leaveOpen: true))
@@ -287,12 +287,13 @@ public class ImageTests
 
     // Serves Files over HTTP on a free loopback port (404 for others) and counts requests per path; a path's Failures come
     // first (status 0 breaks the connection off). WEB_MIRROR points this process's downloads at it while it lives.
-    private sealed class Server : IDisposable
+    internal sealed class Server : IDisposable
     {
         private readonly TcpListener listener = new(IPAddress.Loopback, 0);
         private readonly ConcurrentDictionary<string, int> hits = new();
         public readonly ConcurrentDictionary<string, byte[]> Files = new();
         public readonly ConcurrentDictionary<string, Queue<int>> Failures = new();
+        public readonly ConcurrentDictionary<string, int> DelaysInMs = new();
         public string Url { get; }
 
         public Server()
@@ -333,6 +334,7 @@ public class ImageTests
                 {
                 }
                 hits.AddOrUpdate(path, 1, (_, n) => n + 1);
+                if (DelaysInMs.TryGetValue(path, out int delay)) Thread.Sleep(delay);
                 lock (Failures)
                 {
                     int status = Failures.TryGetValue(path, out var queue) && queue.TryDequeue(out int failure) ? failure

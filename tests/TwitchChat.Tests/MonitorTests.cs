@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using ExitGames.Client.Photon;
@@ -58,6 +59,23 @@ public class MonitorTests
             .Select(m => m.Groups[1].Value + " " + m.Groups[2].Value);
         const string Neon = "RGBA(0.72, 0.120000005, 1, 1)", Map = "RGBA(0.3, 0.9, 0.6, 1)";
         Assert.Equal(["Host " + Neon, "Carl " + Map, "Host " + Map, "Carl " + Neon], lights);
+    }
+
+    [Fact]
+    public void MessageStillLoadingWhenTheToolIsPutAwayLoadsWhenItComesBack()
+    {
+        using var web = new ImageTests.Server();
+        const string Kappa = "static-cdn.jtvnw.net/emoticons/v2/25/default/dark/1.0";
+        web.Files[Kappa] = ImageTests.Png(20, 0, 255, 0);
+        web.DelaysInMs[Kappa] = 1000;
+        string dir = ExampleRun.NewConnectedConfigDir();
+
+        string output = ExampleRun.Run(dir, new Dictionary<string, string> { ["WEB_MIRROR"] = web.Url },
+            "scene Level", "wait 1", "map on", "press C", "wait 0.3",
+            "irc @emotes=25:0-4 :ann!ann@ann.tmi.twitch.tv PRIVMSG #somechannel :Kappa", "wait 0.2", "map off", "wait 1.5",
+            "map on", "wait 0.1", "screen");
+
+        Assert.Contains(Monitor + "Viewport/Messages/MessageContainer/Text: <color=#FFFFFF><noparse>ann</noparse></color>: <size=200%><sprite name=\"twitch-25\"> (ok)", output);
     }
 
     [Theory]

@@ -373,7 +373,7 @@ internal static class TwitchBadgeCatalog
         ("premium", "1", "bbbe0db0-a598-423e-86d0-f9fb98ca1933/1"),
         ("princessdonutbrown", "1", "88264e40-69cf-4afb-8b12-3df0ba5ca460/1"),
         ("princessdonutpink", "1", "c70f2113-d552-44be-9f8f-40550dbe5fdd/1"),
-        ("psychonauts_1", "1", "a9811799-dce3-475f-8feb-3745ad12b7ea/2"),
+        ("psychonauts_1", "1", "a9811799-dce3-475f-8feb-3745ad12b7ea/1"),
         ("puacl2026-finals-charizard", "1", "0ff76959-0c05-4406-b18a-779fd6debdd6/1"),
         ("purple-noob", "1", "a1fb3f16-14e8-4e2b-84f8-55e2b86878c8/1"),
         ("purple-pixel-heart---together-for-good-24", "1", "1afb4b76-8c34-4b7b-8beb-75f7e5d2a1ab/1"),

@@ -98,6 +98,15 @@ public sealed class ChatMonitorView : MonoBehaviour
         else
         {
             gameObject.SetActive(false);
+            // Deactivation also stops the coroutines that load the messages' assets. The mirror is
+            // cut back to before the first message still loading, so the next show's Sync adds
+            // those messages again and their loading starts over.
+            int firstLoading = messages.FindIndex(message => message.IsLoading);
+            for (int i = messages.Count - 1; firstLoading >= 0 && i >= firstLoading; i--)
+            {
+                messages[i].Destroy();
+                messages.RemoveAt(i);
+            }
         }
     }
 

@@ -293,7 +293,7 @@ public class ChatWindow : MonoBehaviour
 
         contentRect = CreateRect("Content", viewport);
         contentRect.anchorMin = Vector2.zero;
-        contentRect.anchorMax = Vector2.one;
+        contentRect.anchorMax = new Vector2(1f, 0f);
         // Bottom pivot lets the content grow upward as messages stack from y = 0.
         contentRect.pivot = new Vector2(0.5f, 0f);
         contentRect.sizeDelta = Vector2.zero;

@@ -565,7 +565,7 @@ internal static class SettingsMenu
         else
         {
           isSelectingKey = false;
-          element.labelTMP.text = $"{keyConfig.Definition.Key}: {keyConfig.Value}";
+          activatedButton!.labelTMP.text = $"{keyToSet!.Definition.Key}: {keyToSet.Value}";
           keyToSet = null;
           activatedButton = null;
         }
