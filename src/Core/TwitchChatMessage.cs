@@ -134,9 +134,9 @@ public class TwitchChatMessage
         // entry, and entries without exactly one slash are skipped.
         foreach (var entry in Tag("badges").Split(','))
         {
-            var separator = entry.Split('/');
-            if (separator.Length == 2)
-                badges.Add(new Badge(separator[0], separator[1]));
+            var parts = entry.Split('/');
+            if (parts.Length == 2)
+                badges.Add(new Badge(parts[0], parts[1]));
         }
 
         return badges;
@@ -147,7 +147,7 @@ public class TwitchChatMessage
         if (_kind == MessageKind.Notice)
         {
             // Plan "1000", a missing plan or any unknown value all read as Tier 1.
-            var medal = Tag("msg-param-sub-plan") switch
+            var tier = Tag("msg-param-sub-plan") switch
             {
                 "Prime" => "Prime",
                 "2000" => "Tier 2",
@@ -158,10 +158,10 @@ public class TwitchChatMessage
             // Unknown notice ids fall back to Twitch's own system-msg text.
             var heading = Tag("msg-id") switch
             {
-                "sub" => $"{DisplayName} subscribed with a {medal} sub!",
-                "resub" => $"{DisplayName} resubscribed with a {medal} sub!",
-                "subgift" => $"{DisplayName} gifted a {medal} sub to {Tag("msg-param-recipient-display-name")}!",
-                "submysterygift" => $"{DisplayName} gifted {Tag("msg-param-mass-gift-count")} {medal} subs!",
+                "sub" => $"{DisplayName} subscribed with a {tier} sub!",
+                "resub" => $"{DisplayName} resubscribed with a {tier} sub!",
+                "subgift" => $"{DisplayName} gifted a {tier} sub to {Tag("msg-param-recipient-display-name")}!",
+                "submysterygift" => $"{DisplayName} gifted {Tag("msg-param-mass-gift-count")} {tier} subs!",
                 _ => Tag("system-msg")
             };
 

@@ -421,16 +421,16 @@ internal sealed class ChatMonitor : MonoBehaviour
 
                 // The original light settings are captured only when the component is first added.
                 // Later finds reuse them, so they are never overwritten by purple values.
-                var rest = found.GetComponent<ScreenLight>();
-                if (rest == null)
+                var screenLight = found.GetComponent<ScreenLight>();
+                if (screenLight == null)
                 {
-                    rest = found.gameObject.AddComponent<ScreenLight>();
-                    rest.light = found;
-                    rest.mapColor = found.color;
-                    rest.mapIntensity = found.intensity;
-                    rest.mapRange = found.range;
+                    screenLight = found.gameObject.AddComponent<ScreenLight>();
+                    screenLight.light = found;
+                    screenLight.mapColor = found.color;
+                    screenLight.mapIntensity = found.intensity;
+                    screenLight.mapRange = found.range;
                 }
-                return rest;
+                return screenLight;
             }
             return null;
         }

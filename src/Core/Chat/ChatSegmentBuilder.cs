@@ -144,19 +144,19 @@ public static class ChatSegmentBuilder
             string[] rangeParts = colonParts[1].Split(',');
             foreach (string range in rangeParts)
             {
-                string[] seBits = range.Split('-');
+                string[] bounds = range.Split('-');
                 // A negative bound such as "-1-3" splits into three pieces and is dropped here.
-                if (seBits.Length != 2)
+                if (bounds.Length != 2)
                 {
                     continue;
                 }
 
-                if (!int.TryParse(seBits[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out int start))
+                if (!int.TryParse(bounds[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out int start))
                 {
                     continue;
                 }
 
-                if (!int.TryParse(seBits[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out int end))
+                if (!int.TryParse(bounds[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out int end))
                 {
                     continue;
                 }

@@ -30,13 +30,13 @@ public static class ChatText
         }
 
         // Lone surrogates are removed first because Normalize throws on invalid UTF-16.
-        string decoded = LoneSurrogate.Replace(input, string.Empty).Normalize(NormalizationForm.FormC);
-        StringBuilder sb = new(Math.Min(decoded.Length, MaxLength));
+        string normalized = LoneSurrogate.Replace(input, string.Empty).Normalize(NormalizationForm.FormC);
+        StringBuilder sb = new(Math.Min(normalized.Length, MaxLength));
         int markRun = 0;
 
-        for (int i = 0; i < decoded.Length;)
+        for (int i = 0; i < normalized.Length;)
         {
-            int width = char.IsSurrogatePair(decoded, i) ? 2 : 1;
+            int width = char.IsSurrogatePair(normalized, i) ? 2 : 1;
             // The cap counts UTF-16 units and stops before a pair that would not fit whole, so a
             // surrogate pair is never cut in half.
             if (sb.Length + width > MaxLength)
@@ -46,27 +46,27 @@ public static class ChatText
 
             // Whitespace bypasses canDraw and ends a run of marks. Runs are collapsed to one space
             // at the end.
-            if (char.IsWhiteSpace(decoded, i))
+            if (char.IsWhiteSpace(normalized, i))
             {
-                sb.Append(decoded[i]);
+                sb.Append(normalized[i]);
                 markRun = 0;
             }
             else
             {
-                int codePoint = char.ConvertToUtf32(decoded, i);
-                UnicodeCategory category = CharUnicodeInfo.GetUnicodeCategory(decoded, i);
+                int codePoint = char.ConvertToUtf32(normalized, i);
+                UnicodeCategory category = CharUnicodeInfo.GetUnicodeCategory(normalized, i);
                 bool isMark = IsMark(category);
                 // Only Thai marks survive, at most two in a row. A third mark is dropped and the
                 // count stays at 2, so further marks are dropped until a non-mark is kept.
                 if (CanKeep(codePoint, category) && (!isMark || IsThai(codePoint) && markRun != MaxMarksInARow)
                     && canDraw(codePoint))
                 {
-                    sb.Append(decoded, i, width);
+                    sb.Append(normalized, i, width);
                     markRun = isMark ? markRun + 1 : 0;
                 }
             }
 
-            i += char.IsSurrogatePair(decoded, i) ? 2 : 1;
+            i += char.IsSurrogatePair(normalized, i) ? 2 : 1;
         }
 
         // Collapsing and trimming happen after the cap, so the result can be shorter than

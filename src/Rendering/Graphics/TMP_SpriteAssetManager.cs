@@ -100,9 +100,9 @@ public class TMP_SpriteAssetManager : MonoBehaviour
 
         // Force the asset version to the modern TMP implementation, otherwise runtime code paths assume the legacy system
         // and null-fail when creating glyphs.
-        var versionInfo = typeof(TMP_Asset).GetField("m_Version", BindingFlags.Instance | BindingFlags.NonPublic);
-        if (versionInfo != null)
-            versionInfo.SetValue(asset, "1.1.0");
+        var versionField = typeof(TMP_Asset).GetField("m_Version", BindingFlags.Instance | BindingFlags.NonPublic);
+        if (versionField != null)
+            versionField.SetValue(asset, "1.1.0");
         else
             LogManagerWrapper.LogError("Could not find m_Version field on TMP_Asset. Sprite assets may not be initialized correctly.");
 

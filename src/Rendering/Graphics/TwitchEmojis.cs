@@ -79,7 +79,7 @@ internal sealed class TwitchEmojis : BaseGraphicProvider<EmojiDto>
 
         text = Normalize(text);
 
-        var plainsSart = 0;
+        var plainStart = 0;
         var i = 0;
 
         while (i < text.Length)
@@ -91,18 +91,18 @@ internal sealed class TwitchEmojis : BaseGraphicProvider<EmojiDto>
                 continue;
             }
 
-            if (i > plainsSart)
-                parts.Add((text.Substring(plainsSart, i - plainsSart), null));
+            if (i > plainStart)
+                parts.Add((text.Substring(plainStart, i - plainStart), null));
             parts.Add((null, match));
 
             i += length;
-            plainsSart = i;
+            plainStart = i;
         }
 
         // With no emoji found, the whole string is reused rather than copied. Empty text gives an
         // empty list here, while the unloaded case above gives one empty part.
-        if (plainsSart < text.Length)
-            parts.Add((plainsSart == 0 ? text : text.Substring(plainsSart), null));
+        if (plainStart < text.Length)
+            parts.Add((plainStart == 0 ? text : text.Substring(plainStart), null));
         return parts;
     }
 

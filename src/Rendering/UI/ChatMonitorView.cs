@@ -59,15 +59,15 @@ public sealed class ChatMonitorView : MonoBehaviour
 
     public static ChatMonitorView Create(float aspect)
     {
-        GameObject objectWithComponent = new("TwitchChatMonitorView");
-        DontDestroyOnLoad(objectWithComponent);
+        GameObject viewObject = new("TwitchChatMonitorView");
+        DontDestroyOnLoad(viewObject);
         // Deactivated before the component is added, so LateUpdate cannot run until Build has
         // filled in every field and SetVisible turns the object on.
-        objectWithComponent.SetActive(false);
+        viewObject.SetActive(false);
         // kept well away from the game world
-        objectWithComponent.transform.position = new Vector3(0, -10000, 0);
+        viewObject.transform.position = new Vector3(0, -10000, 0);
 
-        ChatMonitorView component = objectWithComponent.AddComponent<ChatMonitorView>();
+        ChatMonitorView component = viewObject.AddComponent<ChatMonitorView>();
         component.Build(Mathf.RoundToInt(TextureHeight * aspect), TextureHeight);
         return component;
     }
@@ -352,14 +352,14 @@ public sealed class ChatMonitorView : MonoBehaviour
 
         RectTransform rect = staticImage.transform as RectTransform;
         // each texel covers three screen pixels, and the width keeps the screen's aspect ratio
-        float glareVertical = rect.rect.height / 3f;
+        float texelsHigh = rect.rect.height / 3f;
         // With a Repeat wrap, spans above 1 tile the pattern. For a 910×512 rect, 512 / 3 = 170.7
         // texels high gives a span of 1.07, and the width span is 170.7 × 910 / 512 / 160 = 1.90.
         staticImage.uvRect = new Rect(
             offsetX / (float)StaticSize,
             offsetY / (float)StaticSize,
-            glareVertical * rect.rect.width / rect.rect.height / StaticSize,
-            glareVertical / StaticSize
+            texelsHigh * rect.rect.width / rect.rect.height / StaticSize,
+            texelsHigh / StaticSize
         );
     }
 
