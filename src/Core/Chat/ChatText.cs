@@ -66,7 +66,7 @@ public static class ChatText
                 }
             }
 
-            i += char.IsSurrogatePair(normalized, i) ? 2 : 1;
+            i += width;
         }
 
         // Collapsing and trimming happen after the cap, so the result can be shorter than

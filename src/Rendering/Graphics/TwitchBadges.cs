@@ -114,7 +114,7 @@ internal sealed class TwitchBadges : BaseGraphicProvider<BadgeDto>
 
         // The same badge appears in a channel's files and again in the global ones; keeping one
         // graphic per image avoids registering its sprite multiple times.
-        var badge = (BadgeDto)GetSprite(code);
+        var badge = GetSprite(code);
         if (badge == null)
         {
             badge = new BadgeDto(code, imageUrl);

@@ -150,7 +150,7 @@ public sealed class ChatMonitorView : MonoBehaviour
         viewCamera.depth = -100;
         viewCamera.nearClipPlane = 0.1f;
         // The canvas sits 1 unit in front of the camera, inside the 0.1 to 10 clip range.
-        viewCamera.farClipPlane = Padding;
+        viewCamera.farClipPlane = 10f;
         viewCamera.allowHDR = false;
         viewCamera.allowMSAA = false;
         viewCamera.useOcclusionCulling = false;

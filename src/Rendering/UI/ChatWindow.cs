@@ -309,7 +309,7 @@ public class ChatWindow : MonoBehaviour
         scrollRect.content = contentRect;
         scrollRect.horizontal = false;
         scrollRect.vertical = true;
-        scrollRect.scrollSensitivity = ContentPadding;
+        scrollRect.scrollSensitivity = 20f;
     }
 
     private void BuildLabels()
@@ -449,7 +449,7 @@ public class ChatWindow : MonoBehaviour
         // While a manual position is being picked, the prompt replaces the status text.
         if (SettingsMenu.IsSelectingManualModePosition)
         {
-            statusLabel.text = $"[Click] to set position";
+            statusLabel.text = "[Click] to set position";
             return;
         }
 

@@ -213,7 +213,7 @@ internal static class SettingsMenu
       return;
     }
 
-    foreach (KeyCode key in System.Enum.GetValues(typeof(KeyCode)))
+    foreach (KeyCode key in Enum.GetValues(typeof(KeyCode)))
     {
       // Disallowed keys are ignored and the capture stays pending until an allowed key is pressed.
       // The first allowed key found wins.
